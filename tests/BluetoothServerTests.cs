@@ -50,6 +50,10 @@ namespace Magic_Gamepad.Tests
         [Fact]
         public void AdapterDisabledStopsTheServerAndEnabledStartsIt()
         {
+            int mark = _fixture.Mark();
+            File.WriteAllText(_fixture.AdapterFile, "Yes");
+            _fixture.Expect(mark, "WMI: Bluetooth adapter NetEnabled = Yes");
+            Assert.True(Accepts()); // Start while running keeps the one listener
             File.WriteAllText(_fixture.AdapterFile, "");
             Assert.True(FormFixture.WaitFor(() => !Accepts()));
             File.WriteAllText(_fixture.AdapterFile, "True");

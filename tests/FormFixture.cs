@@ -79,7 +79,7 @@ namespace Magic_Gamepad.Tests
                 lock (_console)
                 {
                     lines = _output.ToString().Substring(mark).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Where(line => line.StartsWith("Keyboard:") || line.StartsWith("Mouse:") || line.StartsWith("Xbox360")).ToArray();
+                        .Where(line => line.StartsWith("Keyboard:") || line.StartsWith("Mouse:") || line.StartsWith("Xbox360") || line.StartsWith("WMI:")).ToArray();
                 }
                 return lines.Length >= expected.Length;
             });

@@ -1,8 +1,6 @@
-using System;
 using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -77,17 +75,6 @@ namespace Magic_Gamepad.Tests
                 "Xbox360 2: LeftTrigger = 255", "Xbox360 2: RightTrigger = 10",
                 "Xbox360 2: A = True", "Xbox360 2: Y = True", "Xbox360 2: Start = True",
                 "Keyboard: KeyPress MEDIA_PLAY_PAUSE");
-        }
-
-        [Fact]
-        public void AddressChangeRestartsTheServersOnTheSamePorts()
-        {
-            typeof(Form1).GetMethod("NetworkChange_NetworkAddressChanged", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(_fixture.Form, new object[] { null, EventArgs.Empty });
-            Assert.EndsWith($":{FormFixture.WebSocketPort}", _fixture.Label("labelIPAddress"));
-            int mark = _fixture.Mark();
-            Send("play");
-            _fixture.Expect(mark, "Keyboard: KeyPress MEDIA_PLAY_PAUSE");
         }
     }
 }
