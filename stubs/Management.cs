@@ -60,9 +60,10 @@ namespace System.Management
                 if (now == state)
                     continue;
                 state = now;
-                Console.WriteLine($"WMI: Bluetooth adapter NetEnabled = {(now.Length == 0 ? "null" : now)}");
+                string netEnabled = now.Length == 0 ? null : now;
+                Console.WriteLine($"WMI: Bluetooth adapter NetEnabled = {netEnabled ?? "null"}");
                 var adapter = new ManagementBaseObject();
-                adapter["NetEnabled"] = now.Length == 0 ? null : now;
+                adapter["NetEnabled"] = netEnabled;
                 var newEvent = new ManagementBaseObject();
                 newEvent["TargetInstance"] = adapter;
                 EventArrived?.Invoke(this, new EventArrivedEventArgs { NewEvent = newEvent });
