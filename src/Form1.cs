@@ -121,9 +121,10 @@ namespace Magic_Gamepad
             {
                 // Check UDP port
                 IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Any, port);
-                UdpClient udpClient = new UdpClient();
-                udpClient.Client.Bind(ipEndPoint);
-                udpClient.Close();
+                using (UdpClient udpClient = new UdpClient())
+                {
+                    udpClient.Client.Bind(ipEndPoint);
+                }
 
                 // Check if the port is bound by other applications
                 UdpClient udpCheck = new UdpClient(port);
@@ -152,6 +153,7 @@ namespace Magic_Gamepad
                 }
                 catch (Exception ex)
                 {
+                    _server.Stop();
                     port = port + 1;
                     upd_port = upd_port + 1;
                     InitializeWebSocketServerWithUdp();
@@ -187,7 +189,14 @@ namespace Magic_Gamepad
         private IPAddress GetLocalIPAddress()
         {
             IPHostEntry host;
-            host = Dns.GetHostEntry(Dns.GetHostName());
+            try
+            {
+                host = Dns.GetHostEntry(Dns.GetHostName());
+            }
+            catch (SocketException)
+            {
+                return IPAddress.Loopback;
+            }
             foreach (IPAddress ip in host.AddressList)
             {
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
@@ -195,7 +204,7 @@ namespace Magic_Gamepad
                     return ip;
                 }
             }
-            return null;
+            return IPAddress.Loopback;
         }
 
         private void InitializeControllers()
@@ -323,6 +332,10 @@ namespace Magic_Gamepad
                 {
                     controllerQueue.IsProcessing = false;
                 }
+
+                // A message enqueued after the queue was found empty but before the reset was not processed yet
+                if (!controllerQueue.Queue.IsEmpty)
+                    ProcessControllerQueue(controllerQueue);
             });
         }
 
@@ -341,7 +354,7 @@ namespace Magic_Gamepad
         private void BluetoothStatusChanged(object sender, EventArrivedEventArgs e)
         {
             var propertyValue = ((ManagementBaseObject)e.NewEvent["TargetInstance"])["NetEnabled"];
-            if (propertyValue != null)
+            if (propertyValue != null && (bool)propertyValue)
             {
                 if(bluetoothServer != null)
                 {
@@ -565,7 +578,15 @@ namespace Magic_Gamepad
                                 }
                                 else if (line.Length == 1) // Only one character and it's not uppercase
                                 {
-                                    _inputSimulator.Keyboard.KeyPress(CharToVKey(line[0]));
+                                    try
+                                    {
+                                        _inputSimulator.Keyboard.KeyPress(CharToVKey(line[0]));
+                                    }
+                                    catch (ArgumentException)
+                                    {
+                                        // No key of its own (a space or punctuation): type it
+                                        _inputSimulator.Keyboard.TextEntry(line);
+                                    }
                                 }
                                 if (lines.Length > 1)
                                 {

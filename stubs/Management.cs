@@ -1,7 +1,8 @@
 // Stand-in for System.Management (WMI) off Windows, where Mono's throws NotImplementedException.
 // It stands for one Bluetooth network adapter whose state is the text of the file that the environment
 // variable MAGIC_GAMEPAD_BT_ADAPTER names: polled at the query's interval, a change of that text raises
-// EventArrived with a TargetInstance whose NetEnabled is the text (null when the file is empty).
+// EventArrived with a TargetInstance whose NetEnabled is true when the text is "True" (in any case), else false,
+// and null when the file is empty.
 // With the variable unset it watches nothing.
 using System;
 using System.Collections.Generic;
@@ -60,8 +61,8 @@ namespace System.Management
                 if (now == state)
                     continue;
                 state = now;
-                string netEnabled = now.Length == 0 ? null : now;
-                Console.WriteLine($"WMI: Bluetooth adapter NetEnabled = {netEnabled ?? "null"}");
+                bool? netEnabled = now.Length == 0 ? (bool?)null : now.Equals("True", StringComparison.OrdinalIgnoreCase);
+                Console.WriteLine($"WMI: Bluetooth adapter NetEnabled = {netEnabled?.ToString() ?? "null"}");
                 var adapter = new ManagementBaseObject();
                 adapter["NetEnabled"] = netEnabled;
                 var newEvent = new ManagementBaseObject();

@@ -51,10 +51,10 @@ namespace Magic_Gamepad.Tests
         public void AdapterDisabledStopsTheServerAndEnabledStartsIt()
         {
             int mark = _fixture.Mark();
-            File.WriteAllText(_fixture.AdapterFile, "Yes");
-            _fixture.Expect(mark, "WMI: Bluetooth adapter NetEnabled = Yes");
+            File.WriteAllText(_fixture.AdapterFile, "true");
+            _fixture.Expect(mark, "WMI: Bluetooth adapter NetEnabled = True");
             Assert.True(Accepts()); // Start while running keeps the one listener
-            File.WriteAllText(_fixture.AdapterFile, "");
+            File.WriteAllText(_fixture.AdapterFile, "False");
             Assert.True(FormFixture.WaitFor(() => !Accepts()));
             File.WriteAllText(_fixture.AdapterFile, "True");
             Assert.True(FormFixture.WaitFor(Accepts));

@@ -37,13 +37,14 @@ namespace Magic_Gamepad.Tests
         }
 
         [Fact]
-        public void TypedTextEntersLinesPressesSingleKeysAndSkipsUnsupportedCharacters()
+        public void TypedTextEntersLinesPressesSingleKeysAndTypesOtherSingleCharacters()
         {
             int mark = _fixture.Mark();
-            Send("k3yHello\nworld", "k3ya", "k3y.", "k3yb");
+            Send("k3yHello\nworld", "k3ya", "k3y.\nb", "k3y ");
             _fixture.Expect(mark, "Keyboard: TextEntry Hello", "Keyboard: KeyPress RETURN",
                 "Keyboard: TextEntry world", "Keyboard: KeyPress RETURN",
-                "Keyboard: KeyPress VK_A", "Keyboard: KeyPress VK_B");
+                "Keyboard: KeyPress VK_A", "Keyboard: TextEntry .", "Keyboard: KeyPress RETURN",
+                "Keyboard: KeyPress VK_B", "Keyboard: KeyPress RETURN", "Keyboard: TextEntry  ");
         }
 
         [Fact]
