@@ -36,7 +36,7 @@ namespace Magic_Gamepad
         private Label labelStatus;
         private Label labelIP;
         private int port = 8765;
-        private int upd_port = 8766;
+        private int udpPort = 8766;
         private readonly Dictionary<object, ControllerQueue> controllerQueues = new Dictionary<object, ControllerQueue>();
         private readonly object queuesLock = new object();
 
@@ -140,9 +140,9 @@ namespace Magic_Gamepad
 
         private void InitializeWebSocketServerWithUdp()
         {
-            if (!IsPortInUse(port) && !IsPortInUse(upd_port))
+            if (!IsPortInUse(port) && !IsPortInUse(udpPort))
             {
-                udpServer = new UdpServer(upd_port);
+                udpServer = new UdpServer(udpPort);
                 udpServer.MessageReceived += MessageReceived;
                 _server = new WebSocketServer(IPAddress.Any, port);
                 _server.AddWebSocketService("/", () => new MediaControllerBehavior(labelStatus));
@@ -155,7 +155,7 @@ namespace Magic_Gamepad
                 {
                     _server.Stop();
                     port = port + 1;
-                    upd_port = upd_port + 1;
+                    udpPort = udpPort + 1;
                     InitializeWebSocketServerWithUdp();
                 }
 
@@ -168,7 +168,7 @@ namespace Magic_Gamepad
             else
             {
                 port = port + 1;
-                upd_port = upd_port + 1;
+                udpPort = udpPort + 1;
                 InitializeWebSocketServerWithUdp();
             }
         }
