@@ -559,8 +559,8 @@ namespace Magic_Gamepad
                     _inputSimulator.Mouse.LeftButtonUp();
                     break;
                 case "mmb":
-                    mouse_event((uint)0x0020 /*MOUSEEVENTF_MIDDLEDOWN*/, 0, 0, 0, UIntPtr.Zero);
-                    mouse_event((uint)0x0040 /*MOUSEEVENTF_MIDDLEUP*/, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(0x0020 /*MOUSEEVENTF_MIDDLEDOWN*/, 0, 0, 0, UIntPtr.Zero);
+                    mouse_event(0x0040 /*MOUSEEVENTF_MIDDLEUP*/, 0, 0, 0, UIntPtr.Zero);
                     break;
                 default:
                     if (message.StartsWith("k3y"))
@@ -777,7 +777,7 @@ namespace Magic_Gamepad
             {
                 if(Form1.connectedUsers.Count == 0)
                 {
-                    _label.Text = $"Disconnected";
+                    _label.Text = "Disconnected";
                 }
                 else
                 {
