@@ -93,7 +93,7 @@ namespace Magic_Gamepad
                 _xbox360Controller4.Disconnect();
                 _client?.Dispose();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -112,7 +112,7 @@ namespace Magic_Gamepad
                 tcpListenerAny.Start();
                 tcpListenerAny.Stop();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return true;
             }
@@ -130,7 +130,7 @@ namespace Magic_Gamepad
                 UdpClient udpCheck = new UdpClient(port);
                 udpCheck.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return true;
             }
@@ -151,7 +151,7 @@ namespace Magic_Gamepad
                     _server.Start();
                     udpServer.Start();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     _server.Stop();
                     port = port + 1;
@@ -181,7 +181,7 @@ namespace Magic_Gamepad
                 udpServer.Stop();
                 InitializeWebSocketServerWithUdp();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -221,7 +221,7 @@ namespace Magic_Gamepad
                 _xbox360Controller4 = _client.CreateXbox360Controller();
                 TryConnectController(_xbox360Controller4, "Player 4");
             }
-            catch (VigemBusNotFoundException ex)
+            catch (VigemBusNotFoundException)
             {
                 MessageBox.Show("ViGEmBus not found. Please reinstall the the application or ViGEmBus driver and restart the application.", "Error",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -241,12 +241,12 @@ namespace Magic_Gamepad
                     controller.Connect();
                     connected = true;
                 }
-                catch (Win32Exception ex)
+                catch (Win32Exception)
                 {
                     retries++;
                     Thread.Sleep(1000);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     break;
                 }
@@ -262,7 +262,7 @@ namespace Magic_Gamepad
                 bluetoothServer.MessageReceived += MessageReceived;
                 bluetoothServer.Start();
             }
-            catch(Exception ex) {}
+            catch(Exception) {}
         }
 
         public struct Win32Point
